@@ -86,7 +86,7 @@ namespace gdwzcx
         /// <summary>
         /// 升级控制器开始
         /// </summary>
-        void UpdaterStart()
+        internal void UpdaterStart()
         {
 
             //下载类绑定一个下载进度的event
