@@ -124,7 +124,7 @@ namespace gdwzcx
                         else
                         {
                             //下载完了最后一个文件后，更新配置文件
-                            SetConfigValue("conf.xml", "NewVesionDate",
+                            SetConfigValue("conf.xml", "CurrentVesionDate",
                             GetTheLastUpdateTime(dirPath));
                             //下载完毕后关闭更新器
                             UpdaterClose();

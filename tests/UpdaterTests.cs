@@ -74,6 +74,13 @@ namespace gdwzcx.Tests
 
             Assert.Equal("new a", File.ReadAllText(Path.Combine(app, "a.txt")));
             Assert.Equal("new b", File.ReadAllText(Path.Combine(app, "b.txt")));
+            Assert.Equal(NewDate, CheckUpdateStatus.GetConfigValue(Path.Combine(app, "conf.xml"), "CurrentVesionDate"));
+
+            //第二次启动：已是最新版本，不再下载
+            File.WriteAllText(Path.Combine(app, "a.txt"), "local a");
+            Run(app);
+
+            Assert.Equal("local a", File.ReadAllText(Path.Combine(app, "a.txt")));
         }
 
         [Fact]
