@@ -124,6 +124,7 @@ namespace gdwzcx
                 //初始化OleDbDataAdapter类的新实例，将修改的表存在指定的
                 //SQLselect语句和指定的OleDbConnection连接信息中
                 OleDbDataAdapter odda = new OleDbDataAdapter(selectSQL, connectionString);
+                OleDbCommandBuilder builder = new OleDbCommandBuilder(odda);
                 odda.Update(sTable);    //更新数据库中数据，全部更新
 
             }

@@ -14,11 +14,16 @@ namespace gdwzcx.Tests
         const string NewDate = "20261201120000";
 
         /// <summary>
+        /// 源代码目录 src
+        /// </summary>
+        internal static readonly string SrcDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "src"));
+
+        /// <summary>
         /// 新建临时目录 root，其下 app 为程序目录（程序输出的副本），返回 app 的路径
         /// </summary>
         static string MakeProgram(string root, string url)
         {
-            string output = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "src", "bin", "Debug", "net48"));
+            string output = Path.Combine(SrcDir, "bin", "Debug", "net48");
             string app = Path.Combine(root, "app");
             foreach (string dir in Directory.GetDirectories(output, "*", SearchOption.AllDirectories))
             {
