@@ -25,13 +25,13 @@ namespace gdwzcx.Tests
         {
             string output = Path.Combine(SrcDir, "bin", "Debug", "net48");
             string app = Path.Combine(root, "app");
+            Directory.CreateDirectory(app);
             foreach (string dir in Directory.GetDirectories(output, "*", SearchOption.AllDirectories))
             {
                 Directory.CreateDirectory(dir.Replace(output, app));
             }
             foreach (string file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(output, app)));
                 File.Copy(file, file.Replace(output, app));
             }
             File.WriteAllText(Path.Combine(app, "conf.xml"), "<configuration><appSettings><add key=\"Url\" value=\"" + url
