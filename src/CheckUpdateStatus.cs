@@ -101,6 +101,8 @@ namespace gdwzcx
                     if (ex.Error != null)
                     {
                         MeBox(ex.Error.Message);
+                        //下载出错时也关闭更新器，下次启动再更新
+                        UpdaterClose();
                     }
                     else
                     {
@@ -125,7 +127,7 @@ namespace gdwzcx
                         {
                             //下载完了最后一个文件后，更新配置文件
                             SetConfigValue("conf.xml", "CurrentVesionDate",
-                            GetTheLastUpdateTime(dirPath));
+                            GetConfigValue("conf.xml", "NewVesionDate"));
                             //下载完毕后关闭更新器
                             UpdaterClose();
                         }
@@ -138,6 +140,7 @@ namespace gdwzcx
             if (size == 0)
             {
                 UpdaterClose();
+                return;
             }
             //用来计算当前是第几个要下载的文件，每次下载输书之前把num置为0
             num = 0;
@@ -235,6 +238,8 @@ namespace gdwzcx
             catch (WebException webex)
             {
                 MeBox(webex.Message);
+                //读不到文件列表时关闭更新器
+                UpdaterClose();
             }
         }
 
@@ -247,7 +252,8 @@ namespace gdwzcx
             try
             {
                 num++;
-                fileName = fileNames[arry];
+                //只取文件名，使文件留在AutoUpdater文件夹和程序目录内
+                fileName = Path.GetFileName(fileNames[arry].Replace('\\', '/'));
                 //使用指定的 URI 异步将指定的本地文件下载到指定地址*在当前目录下有个AutoUpdater文件夹用于存放下载。
                 downWebClient.DownloadFileAsync(new Uri(dirPath + "AutoUpdater/" + fileName), Application.StartupPath + "\\AutoUpdater\\" + fileName);
             }
@@ -365,13 +371,13 @@ namespace gdwzcx
                 }
                 xReader.Close();
                 strmUpdateXml.Close();
+                //顺便更新本地配置文件的对应的值
+                SetConfigValue("conf.xml", "NewVesionDate", upDate);
             }
             catch (WebException webex)
             {
                 MeBox(webex.Message);
             }
-            //顺便更新本地配置文件的对应的值
-            SetConfigValue("conf.xml", "NewVesionDate", upDate);
             return upDate;
         }
 
@@ -401,7 +407,7 @@ namespace gdwzcx
                     appNode.AppendChild(newElem);
                 }
                 //保存修改后的文件
-                configDoc.Save(Application.StartupPath + "\\" + path);
+                configDoc.Save(path);
             }
             catch (XmlException XmlEx)
             {

@@ -89,6 +89,31 @@ namespace gdwzcx.Tests
         }
 
         [Fact]
+        public void ZeroSizeOrFailedDownloadEndsUpdate()
+        {
+            string root = Root();
+            string package = Path.Combine(root, "package", "AutoUpdater");
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(package, "a.txt"), "new a");
+            string app = MakeProgram(root, new Uri(Path.Combine(root, "package")).AbsoluteUri + "/");
+            File.WriteAllText(Path.Combine(app, "a.txt"), "old a");
+
+            //升级包大小为0：关闭更新器，不下载
+            File.WriteAllText(Path.Combine(package, "AutoUpdater.xml"), "<AutoUpdater><UpdateTime Date=\"" + NewDate
+                + "\" /><UpdateSize Size=\"0\" /><UpdateFile FileName=\"a.txt\" /></AutoUpdater>");
+            Run(app);
+            Assert.Equal("old a", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(app, "AutoUpdater")));
+
+            //所列文件下载失败：更新器退出，不记录新版本
+            File.WriteAllText(Path.Combine(package, "AutoUpdater.xml"), "<AutoUpdater><UpdateTime Date=\"" + NewDate
+                + "\" /><UpdateSize Size=\"5\" /><UpdateFile FileName=\"missing.txt\" /><UpdateFile FileName=\"a.txt\" /></AutoUpdater>");
+            Run(app);
+            Assert.Equal("old a", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.Equal(OldDate, CheckUpdateStatus.GetConfigValue(Path.Combine(app, "conf.xml"), "CurrentVesionDate"));
+        }
+
+        [Fact]
         public void MissingPackageChangesNoFile()
         {
             string root = Root();
