@@ -23,7 +23,7 @@ namespace gdwzcx
 
         static string procName = "weizhangchaxun";
 
-        static string dirPath = dirPath = GetConfigValue("conf.xml", "Url");
+        static string dirPath = GetConfigValue("conf.xml", "Url");
         /// <summary>
         /// 升级包的尺寸
         /// </summary>
