@@ -271,23 +271,22 @@ namespace gdwzcx
         static string ConvertSize(long byteSize)
         {
             string strSize = "";
-            float fileList = byteSize;
+            float floatSize = byteSize;
             //KB单位
-            if (fileList / (1024) > 1)
+            if (floatSize / (1024) > 1)
             {
-                if (fileList / (1024) / (1024) > 1)//MB单位
+                if (floatSize / (1024) / (1024) > 1)//MB单位
                 {
-                    float Temp = fileList / (1024) / (1024);
-                    strSize = Temp.ToString("##0.00", CultureInfo.InvariantCulture) + "MB";
+                    strSize = (floatSize / (1024) / (1024)).ToString("##0.00", CultureInfo.InvariantCulture) + "MB";
                 }
                 else
                 {
-                    strSize = (fileList / (1024)).ToString("##0.00", CultureInfo.InvariantCulture) + "KB";
+                    strSize = (floatSize / (1024)).ToString("##0.00", CultureInfo.InvariantCulture) + "KB";
                 }
             }//B单位
             else
             {
-                strSize = fileList.ToString(CultureInfo.InvariantCulture) + "B";
+                strSize = floatSize.ToString(CultureInfo.InvariantCulture) + "B";
             }
             return strSize;
         }
