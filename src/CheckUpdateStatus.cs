@@ -246,14 +246,14 @@ namespace gdwzcx
         /// <summary>
         /// 循环遍历文件，进行下载
         /// </summary>
-        /// <param name="arry">要下载的文件的下标，用来循环遍历列表.</param>
-        void DownloadFile(int arry)
+        /// <param name="index">要下载的文件的下标，用来循环遍历列表.</param>
+        void DownloadFile(int index)
         {
             try
             {
                 num++;
                 //只取文件名，使文件留在AutoUpdater文件夹和程序目录内
-                fileName = Path.GetFileName(fileNames[arry].Replace('\\', '/'));
+                fileName = Path.GetFileName(fileNames[index].Replace('\\', '/'));
                 //使用指定的 URI 异步将指定的本地文件下载到指定地址*在当前目录下有个AutoUpdater文件夹用于存放下载。
                 downWebClient.DownloadFileAsync(new Uri(dirPath + "AutoUpdater/" + fileName), Application.StartupPath + "\\AutoUpdater\\" + fileName);
             }
