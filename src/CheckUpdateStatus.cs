@@ -95,12 +95,12 @@ namespace gdwzcx
             //下载完毕后绑定一个子操作
             downWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler(
             //委托方法               
-                delegate(object wcsender, AsyncCompletedEventArgs ex)
+                delegate(object wcsender, AsyncCompletedEventArgs e)
                 {
                     //判断下载中是否出现错误
-                    if (ex.Error != null)
+                    if (e.Error != null)
                     {
-                        MeBox(ex.Error.Message);
+                        MeBox(e.Error.Message);
                         //下载出错时也关闭更新器，下次启动再更新
                         UpdaterClose();
                     }
