@@ -91,7 +91,7 @@ namespace gdwzcx
 
             //下载类绑定一个下载进度的event
             downWebClient.DownloadProgressChanged += new
-            DownloadProgressChangedEventHandler(webClient1_DownloadProgressChanged);
+            DownloadProgressChangedEventHandler(downWebClient_DownloadProgressChanged);
             //下载完毕后绑定一个子操作
             downWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler(
             //委托方法               
@@ -418,7 +418,7 @@ namespace gdwzcx
         #region 别的功能
    
         //下载进度改变的方法
-        static void webClient1_DownloadProgressChanged(object sender,DownloadProgressChangedEventArgs e)
+        static void downWebClient_DownloadProgressChanged(object sender,DownloadProgressChangedEventArgs e)
         {
         }       
 
